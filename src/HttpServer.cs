@@ -590,3 +590,16 @@ public class HttpServer
             => Headers.TryGetValue(name, out var v) ? v : null;
     }
 }
+
+/// <summary>
+/// .NET Framework no tiene AcceptTcpClientAsync con token: al cancelarlo se para el listener, y la
+/// espera pendiente termina con la excepción que AcceptLoop ya trata como fin.
+/// </summary>
+internal static class TcpListenerCancelacion
+{
+    public static async Task<TcpClient> AcceptTcpClientAsync(this TcpListener listener, CancellationToken token)
+    {
+        using (token.Register(listener.Stop))
+            return await listener.AcceptTcpClientAsync();
+    }
+}
