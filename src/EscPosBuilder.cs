@@ -14,10 +14,10 @@ namespace DorbeMex;
 public static class EscPosBuilder
 {
     private const string Init = "\x1B@";                  // ESC @ : reinicia la impresora
-    private const string AlignCenter = "\x1Ba\x01";      // ESC a 1 : centrado
-    private const string AlignLeft = "\x1Ba\0";          // ESC a 0 : izquierda
-    private const string BoldOn = "\x1BE\x01";            // ESC E 1 : negrita on
-    private const string BoldOff = "\x1BE\0";              // ESC E 0 : negrita off
+    private const string AlignCenter = "\u001Ba\x01";      // ESC a 1 : centrado
+    private const string AlignLeft = "\u001Ba\0";          // ESC a 0 : izquierda
+    private const string BoldOn = "\u001BE\x01";            // ESC E 1 : negrita on
+    private const string BoldOff = "\u001BE\0";              // ESC E 0 : negrita off
     private const string Cut = "\x1DV\x01";               // GS V 1 : corte parcial
 
     /// <summary>Ticket de prueba.</summary>
@@ -29,7 +29,7 @@ public static class EscPosBuilder
         // earlier would be lost.
         b.Append(SelectCodePage(codePage));
         // Bold is switched off after the newline, so only the title line prints bold.
-        b.Append(AlignCenter).Append(BoldOn).Append("GallaDex".ToUpperInvariant()).Append('\n').Append(BoldOff);
+        b.Append(AlignCenter).Append(BoldOn).Append(Marca.Nombre.ToUpperInvariant()).Append('\n').Append(BoldOff);
         b.Append("Print Agent ").Append(AppVersion.Current).Append('\n');
         // cols sets the width of the dashed rules, so 32 gives 32 dashes. It must not be negative,
         // because new string throws on a negative count.
