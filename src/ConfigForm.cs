@@ -102,6 +102,8 @@ public class ConfigForm : Form
         Font = Estilo.Normal;
 
         FormClosing += (_, e) => { e.Cancel = true; Hide(); };
+        // Hasta que la ventana se ve, Visible del botón Descartar es false: se recoloca al mostrarse.
+        VisibleChanged += (_, _) => _recolocarCabecera?.Invoke();
 
         PrinterCache.RefreshNow();
         var printers = PrinterCache.GetPrinters();
