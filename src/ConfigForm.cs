@@ -101,7 +101,7 @@ public class ConfigForm : Form
         BackColor = Estilo.Fondo;
         Font = Estilo.Normal;
 
-        FormClosing += (_, e) => { e.Cancel = true; Hide(); };
+        FormClosing += (_, e) => { if (e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; Hide(); } };
         // Hasta que la ventana se ve, Visible del botón Descartar es false: se recoloca al mostrarse.
         VisibleChanged += (_, _) => _recolocarCabecera?.Invoke();
 
