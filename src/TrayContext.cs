@@ -3,6 +3,7 @@ using System.Drawing;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace DorbeMex;
@@ -27,6 +28,9 @@ public class TrayContext : ApplicationContext
     private readonly ToolStripMenuItem _pendingItem;
     private readonly ToolStripMenuItem _retryItem;
     private readonly ToolStripMenuItem _updateItem;
+
+    // Contexto del hilo de la interfaz, donde se crea el icono.
+    private readonly SynchronizationContext _ui = new WindowsFormsSynchronizationContext();
 
     private bool _hasError;
     private int  _pending;
@@ -215,11 +219,7 @@ public class TrayContext : ApplicationContext
     {
         try
         {
-            var form = _configForm;
-            if (form is { IsDisposed: false, IsHandleCreated: true } && form.InvokeRequired)
-                form.BeginInvoke(action);
-            else
-                action();
+            _ui.Post(_ => action(), null);
         }
         catch { }
     }
