@@ -53,7 +53,7 @@ public class ConfigForm : Form
     private int _apartadoActivo = -1;
 
     private Color _colorEstado = Estilo.Verde;
-    private System.Action? _recolocarCabecera;
+    private Action? _recolocarCabecera;
 
     private const string UseDefaultPrinterText = "(usar la impresora por defecto)";
     private const string UseWindowsDefaultText = "(la predeterminada de Windows)";
@@ -341,7 +341,7 @@ public class ConfigForm : Form
         actualizar.Click += (_, _) => ReloadPrinters();
         lista.Controls.Add(actualizar);
 
-        _defaultPrinterCombo.Items.Add(UseWindowsDefaultText!);
+        _defaultPrinterCombo.Items.Add(UseWindowsDefaultText);
         foreach (var p in impresoras) _defaultPrinterCombo.Items.Add(p);
         SelectPrinter(_defaultPrinterCombo, _config.DefaultPrinter);
         lista.Controls.Add(Fila("Impresora por defecto", _defaultPrinterCombo));
@@ -349,7 +349,7 @@ public class ConfigForm : Form
         for (int i = 0; i < _docTypes.Length; i++)
         {
             var combo = Estilo.Desplegable();
-            combo.Items.Add(UseDefaultPrinterText!);
+            combo.Items.Add(UseDefaultPrinterText);
             foreach (var p in impresoras) combo.Items.Add(p);
 
             _config.PrintersByDocType.TryGetValue(_docTypes[i], out var asignada);
@@ -598,9 +598,9 @@ public class ConfigForm : Form
             PrinterCache.RefreshNow();
             var printers = PrinterCache.GetPrinters();
 
-            RefillCombo(_defaultPrinterCombo, UseWindowsDefaultText!, printers);
+            RefillCombo(_defaultPrinterCombo, UseWindowsDefaultText, printers);
             foreach (var combo in _docTypeCombos.Values)
-                RefillCombo(combo, UseDefaultPrinterText!, printers);
+                RefillCombo(combo, UseDefaultPrinterText, printers);
 
             MessageBox.Show(this, $"Se han encontrado {printers.Count} impresora(s).",
                 "ControlGes Print Agent", MessageBoxButtons.OK, MessageBoxIcon.Information);

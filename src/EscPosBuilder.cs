@@ -63,5 +63,5 @@ public static class EscPosBuilder
     }
 
     /// <summary>Selecciona la tabla de códigos en la impresora (ESC t n). Idempotente: se puede repetir en cada trabajo.</summary>
-    private static string SelectCodePage(EscPosCodePage codePage) => "\x1Bt" + (char)(int)codePage;
+    private static string SelectCodePage(EscPosCodePage codePage) => "\x1Bt" + (char)codePage;
 }

@@ -253,7 +253,7 @@ public class HttpServer
 
                 // Anything else, including GET /print or POST /status, gets a JSON 404.
                 await WriteResponseAsync(stream, 404, "Not Found",
-                    $"{{\"ok\":false,\"error\":\"ruta no encontrada\"}}",
+                    "{\"ok\":false,\"error\":\"ruta no encontrada\"}",
                     "application/json", corsOrigin, token: timeout.Token);
             }
             catch (OperationCanceledException)
