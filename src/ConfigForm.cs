@@ -44,7 +44,7 @@ public class ConfigForm : Form
     private readonly Label _statusLabel = new();
     private readonly Panel _statusDot = new();
     private readonly Label _pendingLabel = new();
-    private readonly Button _clearQueueBtn = Estilo.BotonSecundario("Descartar", width: 110);
+    private readonly Button _clearQueueBtn = Estilo.BotonSecundario("Descartar", ancho: 110);
 
     // Navegación por barra lateral
     private readonly Panel _contenido = new() { Dock = DockStyle.Fill, BackColor = Estilo.Fondo };
@@ -246,9 +246,9 @@ public class ConfigForm : Form
         guardar.Click += (_, _) => Save();
         guardar.Anchor = AnchorStyles.Right | AnchorStyles.Top;
 
-        var prueba = Estilo.BotonSecundario("Imprimir ticket de prueba", width: 190);
+        var prueba = Estilo.BotonSecundario("Imprimir ticket de prueba", ancho: 190);
         prueba.Click += (_, _) => TestPrint();
-        var cajon = Estilo.BotonSecundario("Abrir cajón", width: 130);
+        var cajon = Estilo.BotonSecundario("Abrir cajón", ancho: 130);
         cajon.Click += (_, _) => TestDrawer();
 
         var izquierda = new FlowLayoutPanel
@@ -335,7 +335,7 @@ public class ConfigForm : Form
 
         lista.Controls.Add(Estilo.TituloSeccion("Qué impresora usa cada cosa"));
 
-        var actualizar = Estilo.BotonSecundario("Actualizar lista de impresoras", width: 230);
+        var actualizar = Estilo.BotonSecundario("Actualizar lista de impresoras", ancho: 230);
         actualizar.Height = 30;
         actualizar.Margin = new Padding(0, 0, 0, 10);
         actualizar.Click += (_, _) => ReloadPrinters();
@@ -440,7 +440,7 @@ public class ConfigForm : Form
         _updateUrlInput.Text = _config.UpdateCheckUrl;
         lista.Controls.Add(Fila("URL de comprobación", _updateUrlInput));
 
-        var comprobar = Estilo.BotonSecundario("Buscar ahora", width: 140);
+        var comprobar = Estilo.BotonSecundario("Buscar ahora", ancho: 140);
         comprobar.Height = 32;
         comprobar.Click += (_, _) => CheckUpdatesNow();
         lista.Controls.Add(Sangrado(comprobar));

@@ -113,8 +113,8 @@ public static class Estilo
     /// <summary>
     /// Secondary action: white fill, the normal text color and a light border.
     /// </summary>
-    public static Button BotonSecundario(string texto, int width = 130) =>
-        Boton(texto, width, Tarjeta, Texto, Borde);
+    public static Button BotonSecundario(string texto, int ancho = 130) =>
+        Boton(texto, ancho, Tarjeta, Texto, Borde);
 
     /// <summary>
     /// UseVisualStyleBackColor is off so the flat BackColor is drawn instead of the system theme.
