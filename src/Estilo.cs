@@ -129,7 +129,7 @@ public static class Estilo
     };
 
     /// <summary>Panel blanco con borde fino opcional y padding para que el texto "respire".</summary>
-    public static Panel Tarjeta1(bool conBorde = true)
+    public static Panel PanelTarjeta(bool conBorde = true)
     {
         // A padding of 18 keeps child controls away from the edges and from the drawn border.
         var p = new Panel { BackColor = Tarjeta, Padding = new Padding(18) };
