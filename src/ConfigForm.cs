@@ -84,7 +84,7 @@ public class ConfigForm : Form
         _allowedOriginsInput = new TextBox
         {
             Font = Estilo.Normal,
-            Width = 300,
+            Width = Estilo.AnchoCampo,
             Height = 62,
             Multiline = true,
             ScrollBars = ScrollBars.Vertical,
@@ -477,7 +477,7 @@ public class ConfigForm : Form
     }
 
     /// <summary>Fila con la etiqueta a la izquierda y el control alineado en una columna fija.</summary>
-    private static Control Fila(string etiqueta, Control campo, int alto = 30)
+    private static Control Fila(string etiqueta, Control campo, int alto = Estilo.AltoCampo)
     {
         const int anchoEtiqueta = 180;
         var fila = new Panel
@@ -491,7 +491,7 @@ public class ConfigForm : Form
         label.Location = new Point(0, 0);
         label.Height = alto;
         campo.Location = new Point(anchoEtiqueta, 0);
-        if (campo is ComboBox) campo.Width = 300;
+        if (campo is ComboBox) campo.Width = Estilo.AnchoCampo;
         fila.Controls.Add(label);
         fila.Controls.Add(campo);
         return fila;
